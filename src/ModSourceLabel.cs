@@ -458,7 +458,7 @@ namespace ModSourceLabel
         /// Returns null when the field is missing, is not an IDictionary, or cannot be read;
         /// callers treat that as "skip this field".
         /// </summary>
-        private static System.Collections.IDictionary GetDictionary(object database, string fieldName)
+        internal static System.Collections.IDictionary GetDictionary(object database, string fieldName)
         {
             try
             {
@@ -471,7 +471,7 @@ namespace ModSourceLabel
         /// <summary>
         /// Private dictionary fields on the content database whose new keys are diffed.
         /// </summary>
-        private static readonly string[] kDatabaseFields = new string[]
+        internal static readonly string[] kDatabaseFields = new string[]
         {
             "m_weapons", "m_characterProps", "m_combatMoves", "m_projectiles",
         };
@@ -674,16 +674,16 @@ namespace ModSourceLabel
 
         /// <summary>
         /// The patch can also run for AddRange on lists of other reference types, because that code
-        /// is shared, so __instance is typed object and the identity check comes first. As a
-        /// postfix, this runs after the items are already in the list.
+        /// is shared, so __instance and the argument are typed object and the identity check comes
+        /// first; an object[] __args would be written back with a cast that breaks the other lists.
+        /// As a postfix, this runs after the items are already in the list.
         /// </summary>
-        private static void Postfix(object __instance, object[] __args)
+        private static void Postfix(object __instance, object collection)
         {
             try
             {
                 if (!IsEditorUnitBaseList(__instance)) return;
-                if (__args == null || __args.Length == 0) return;
-                var incoming = __args[0] as System.Collections.IEnumerable;
+                var incoming = collection as System.Collections.IEnumerable;
                 if (incoming == null) return;
 
                 // No library assembly name is passed here, unlike the other hooks.
@@ -706,6 +706,82 @@ namespace ModSourceLabel
             {
                 Plugin.LogWarn("[ModLabel] unit base capture failed: " + ex.Message);
             }
+        }
+    }
+
+    /// <summary>
+    /// Shows the source mod under the item name on the equipped clothing / weapon / ability page.
+    /// The label is a child of the name text, made on first use and reused after.
+    /// </summary>
+    [HarmonyPatch(typeof(Landfall.TABS.UnitEditor.UnitEditorEquipedClothing), "Setup")]
+    internal static class EquippedPagePatch
+    {
+        private const string LabelObjectName = "ModSourceLabel";
+
+        [HarmonyPostfix]
+        private static void Postfix(Landfall.TABS.UnitEditor.UnitEditorEquipedClothing __instance, Landfall.TABS.UnitEditor.UnitEditorManager.EquipedWrapper equiped)
+        {
+            try
+            {
+                if (__instance == null || equiped == null) return;
+                // ItemName is not public, so it is read by reflection, as the save screen summary
+                // reads its fields. The name text sits on the same object.
+                FieldInfo fi = AccessTools.Field(typeof(Landfall.TABS.UnitEditor.UnitEditorEquipedClothing), "ItemName");
+                Component itemName = fi != null ? fi.GetValue(__instance) as Component : null;
+                TextMeshProUGUI nameText = itemName != null ? itemName.GetComponent<TextMeshProUGUI>() : null;
+                if (nameText == null) return;
+
+                string source;
+                string detail;
+                ModSourceResolver.Resolve(equiped.prop, out source, out detail);
+                if (Plugin.CfgVerbose != null && Plugin.CfgVerbose.Value)
+                    Plugin.LogInfo("[ModLabel] " + (equiped.prop != null ? equiped.prop.DisplayName : "<null>") + " -> " + (source ?? "<vanilla>") + " (" + detail + ")");
+
+                TextMeshProUGUI label = GetOrCreateLabel(nameText);
+                string text = Plugin.FormatLabel(source);
+                // A vanilla item gives an empty text, which hides the label like the setting does.
+                bool show = Plugin.CfgEnabled.Value && !string.IsNullOrEmpty(text);
+                label.gameObject.SetActive(show);
+                if (!show) return;
+
+                label.font = nameText.font;
+                label.fontSharedMaterial = nameText.fontSharedMaterial;
+                label.alignment = nameText.alignment;
+                label.color = nameText.color;
+                label.fontSize = nameText.fontSize * Mathf.Clamp(Plugin.CfgFontScale.Value, 0.3f, 1.5f);
+                label.text = text;
+                // Anchored to the bottom edge of the name with a top pivot, so the offset is the gap
+                // between the bottom of the name and the top of the label.
+                RectTransform rect = label.rectTransform;
+                rect.anchorMin = new Vector2(0f, 0f);
+                rect.anchorMax = new Vector2(1f, 0f);
+                rect.pivot = new Vector2(0.5f, 1f);
+                rect.sizeDelta = new Vector2(0f, label.preferredHeight);
+                rect.anchoredPosition = new Vector2(0f, -Mathf.Clamp(Plugin.CfgOffsetY.Value, 0f, 40f));
+            }
+            catch (Exception e)
+            {
+                // Errors are logged, not rethrown, so a label failure does not break the page.
+                Plugin.LogError("[ModLabel] equipped page label failed: " + e);
+            }
+        }
+
+        private static TextMeshProUGUI GetOrCreateLabel(TextMeshProUGUI nameText)
+        {
+            Transform parent = nameText.transform;
+            for (int i = 0; i < parent.childCount; i++)
+            {
+                Transform child = parent.GetChild(i);
+                if (child.name == LabelObjectName) return child.GetComponent<TextMeshProUGUI>();
+            }
+            GameObject go = new GameObject(LabelObjectName, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            TextMeshProUGUI label = go.AddComponent<TextMeshProUGUI>();
+            label.enableWordWrapping = false;
+            label.overflowMode = TextOverflowModes.Overflow;
+            // Not a raycast target, so clicks still reach the page below.
+            label.raycastTarget = false;
+            return label;
         }
     }
 }

@@ -70,14 +70,14 @@ namespace ModSourceLabel
                 StartCoroutine(DumpInterestingItems());
             }
 
-            // Each PatchAll call covers only the given patch class. A failure is logged instead of
+            // Each class processor covers only the given patch class. A failure is logged instead of
             // thrown, so the description button below is still installed.
             try
             {
                 var harmony = new Harmony(PluginGuid);
-                harmony.PatchAll(typeof(EquippedPagePatch));
-                harmony.PatchAll(typeof(SaveScreenOpenPatch));
-                harmony.PatchAll(typeof(SaveScreenEnterPatch));
+                harmony.CreateClassProcessor(typeof(EquippedPagePatch)).Patch();
+                harmony.CreateClassProcessor(typeof(SaveScreenOpenPatch)).Patch();
+                harmony.CreateClassProcessor(typeof(SaveScreenEnterPatch)).Patch();
                 Log.LogInfo($"[ModLabel] loaded v{PluginVersion} (equipped page + save screen patches)");
             }
             catch (System.Exception e)

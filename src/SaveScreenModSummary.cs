@@ -116,10 +116,17 @@ namespace ModSourceLabel {
         }
 
         /// <summary>
+        /// The body text as the last refresh built it, while the panel is shown; null otherwise.
+        /// </summary>
+        internal string ShownText {
+            get { return m_root != null && m_root.gameObject.activeSelf ? m_lastNames : null; }
+        }
+
+        /// <summary>
         /// Reads a private static locale field by reflection. A missing field, any error or any
         /// other locale gives English.
         /// </summary>
-        private static bool IsChineseLanguage() {
+        internal static bool IsChineseLanguage() {
             try {
                 FieldInfo fi = AccessTools.Field(typeof(Localizer), "m_locale");
                 object v = fi != null ? fi.GetValue(null) : null;

@@ -261,6 +261,62 @@ namespace ModSourceLabel
         }
     }
 
+    /// <summary>
+    /// The database part of UcmLucmHook's Before/After scheme, for hooks that diff the content
+    /// database around a call: Snapshot before it, Capture after it.
+    /// </summary>
+    internal static class DbDiffUtility
+    {
+        /// <summary>
+        /// Keys of each database field that can be read; null when there is no database.
+        /// </summary>
+        internal static Dictionary<string, HashSet<object>> Snapshot()
+        {
+            object db = DM.ContentDatabase.Instance().LandfallContentDatabase;
+            if (db == null) return null;
+            var snap = new Dictionary<string, HashSet<object>>(StringComparer.Ordinal);
+            foreach (string field in UcmLucmHook.kDatabaseFields)
+            {
+                var dict = UcmLucmHook.GetDictionary(db, field);
+                if (dict == null) continue;
+                var keys = new HashSet<object>();
+                foreach (object key in dict.Keys) keys.Add(key);
+                snap[field] = keys;
+            }
+            return snap;
+        }
+
+        /// <summary>
+        /// Records each entry added since the snapshot, in the fields the snapshot holds: its
+        /// CharacterItem, else its projectile. Returns how many were recorded; a null snapshot
+        /// gives 0.
+        /// </summary>
+        internal static int Capture(Dictionary<string, HashSet<object>> snapshot, string assemblyName, string displayName)
+        {
+            if (snapshot == null) return 0;
+            object db = DM.ContentDatabase.Instance().LandfallContentDatabase;
+            if (db == null) return 0;
+            int captured = 0;
+            foreach (KeyValuePair<string, HashSet<object>> field in snapshot)
+            {
+                var dict = UcmLucmHook.GetDictionary(db, field.Key);
+                if (dict == null) continue;
+                foreach (System.Collections.DictionaryEntry entry in dict)
+                {
+                    GameObject asset = entry.Value as GameObject;
+                    if (asset == null || field.Value.Contains(entry.Key)) continue;
+                    CharacterItem ci = asset.GetComponentInChildren<CharacterItem>(true);
+                    ProjectileEntity pe = ci == null ? asset.GetComponentInChildren<ProjectileEntity>(true) : null;
+                    if (ci != null) ModSourceResolver.RecordExplicitSource(ci, assemblyName, displayName);
+                    else if (pe != null) ModSourceResolver.RecordExplicitProjectileSource(pe, assemblyName, displayName);
+                    else continue;
+                    captured++;
+                }
+            }
+            return captured;
+        }
+    }
+
     // = MoveEditor ===============================================
     internal static class MoveEditorHook
     {
