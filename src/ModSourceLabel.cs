@@ -639,7 +639,9 @@ namespace ModSourceLabel
             try
             {
                 var harmony = new Harmony("obvotor.uniteditor.modlabel.unitbase");
-                harmony.Patch(method, postfix: new HarmonyMethod(typeof(UnitBaseRegistrationHook).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic)));
+                harmony.Patch(method,
+                    prefix: new HarmonyMethod(typeof(UnitBaseRegistrationHook).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic)),
+                    postfix: new HarmonyMethod(typeof(UnitBaseRegistrationHook).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic)));
                 s_installed = true;
                 Plugin.LogInfo("[ModLabel] hooked List<UnitBlueprint>.AddRange");
             }
@@ -670,6 +672,24 @@ namespace ModSourceLabel
                 return global != null && object.ReferenceEquals(instance, global);
             }
             catch { return false; }
+        }
+
+        /// <summary>
+        /// Where the runtime shares one compiled AddRange between all lists of reference types,
+        /// the patched copy is compiled for UnitBlueprint and fails on any other element type. Other
+        /// lists are therefore filled here through the non-generic IList, and the copy is skipped.
+        /// </summary>
+        private static bool Prefix(object __instance, object collection)
+        {
+            if (__instance is List<Landfall.TABS.UnitBlueprint>) return true;
+            var list = __instance as System.Collections.IList;
+            var items = collection as System.Collections.IEnumerable;
+            if (list == null || items == null) return true;
+            // Copied first, so a list added to itself is not changed while it is enumerated.
+            var copy = new System.Collections.ArrayList();
+            foreach (object item in items) copy.Add(item);
+            foreach (object item in copy) list.Add(item);
+            return false;
         }
 
         /// <summary>

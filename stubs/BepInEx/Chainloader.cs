@@ -24,6 +24,7 @@ namespace BepInEx.Bootstrap
         {
             Paths.BepInExRootPath = root;
             Directory.CreateDirectory(Paths.PluginPath);
+            File.Delete(Path.Combine(root, "LogOutput.log"));
             var log = new ManualLogSource("BepInEx");
             var found = new List<KeyValuePair<PluginInfo, Type>>();
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
@@ -42,9 +43,14 @@ namespace BepInEx.Bootstrap
             }
 
             if (ManagerObject == null) ManagerObject = new GameObject("BepInEx_Manager");
-            var byGuid = found.ToDictionary(p => p.Key.Metadata.GUID, p => p);
+            // A GUID found twice starts once, from the first file.
+            var byGuid = new Dictionary<string, KeyValuePair<PluginInfo, Type>>();
+            foreach (var plugin in found)
+            {
+                if (!byGuid.ContainsKey(plugin.Key.Metadata.GUID)) byGuid[plugin.Key.Metadata.GUID] = plugin;
+            }
             var visited = new HashSet<string>();
-            foreach (var plugin in found) StartInOrder(plugin, byGuid, visited, log);
+            foreach (var plugin in byGuid.Values) StartInOrder(plugin, byGuid, visited, log);
         }
 
         private static void StartInOrder(KeyValuePair<PluginInfo, Type> plugin, Dictionary<string, KeyValuePair<PluginInfo, Type>> byGuid, HashSet<string> visited, ManualLogSource log)
