@@ -173,7 +173,9 @@ public class UnitEditorColorPalette : ScriptableObject
     }
 
     public ParentCatagories[] ColorPaletteParentCatagories;
+#pragma warning disable CS0414 // read and appended to by add-ons through reflection
     private Color[] m_teamColors;
+#pragma warning restore CS0414
 
     public static UnitEditorColorPalette Create(string name, Color[] teamColors, params ParentCatagories[] parents)
     {
