@@ -339,22 +339,9 @@ namespace ModSourceLabel
                         s_visibleBefore.Add(item.GetInstanceID());
                 }
 
-                var snap = new Dictionary<string, HashSet<object>>(StringComparer.Ordinal);
-                for (int i = 0; i < kDatabaseFields.Length; ++i)
-                {
-                    string field = kDatabaseFields[i];
-                    var dict = GetDictionary(db, field);
-                    if (dict == null) continue;
-                    var keys = new HashSet<object>();
-                    // Keys are copied because the dictionary itself is mutated by the call being
-                    // diffed.
-                    foreach (object key in dict.Keys)
-                        keys.Add(key);
-                    snap[field] = keys;
-                }
                 // Assigned only once every field has been read; an exception part-way leaves
                 // s_before null.
-                s_before = snap;
+                s_before = DbDiffUtility.Snapshot();
             }
             catch (Exception ex)
             {
@@ -372,49 +359,9 @@ namespace ModSourceLabel
             {
                 object db = DM.ContentDatabase.Instance().LandfallContentDatabase;
                 if (db == null) return;
-                int captured = 0;
-                if (s_before != null)
-                {
-                    for (int i = 0; i < kDatabaseFields.Length; ++i)
-                    {
-                        string field = kDatabaseFields[i];
-                        HashSet<object> before;
-                        // Fields that were unreadable at snapshot time are skipped, because
-                        // without a baseline every entry would look new.
-                        if (!s_before.TryGetValue(field, out before)) continue;
-                        var dict = GetDictionary(db, field);
-                        if (dict == null) continue;
-
-                        foreach (System.Collections.DictionaryEntry entry in dict)
-                        {
-                            if (before.Contains(entry.Key)) continue;
-                            var asset = entry.Value as GameObject;
-                            if (asset == null) continue;
-
-                            var item = asset.GetComponent<Landfall.TABS.CharacterItem>();
-                            // The true argument also searches inactive children, since prefab
-                            // roots may hold the component lower down.
-                            if (item == null) item = asset.GetComponentInChildren<Landfall.TABS.CharacterItem>(true);
-                            if (item != null)
-                            {
-                                ModSourceResolver.RecordExplicitSource(item, "UCM", "UCM");
-                                captured++;
-                            }
-                            else
-                            {
-                                // A projectile is looked for only when the asset has no
-                                // CharacterItem anywhere in it.
-                                var projectile = asset.GetComponent<Landfall.TABS.ProjectileEntity>();
-                                if (projectile == null) projectile = asset.GetComponentInChildren<Landfall.TABS.ProjectileEntity>(true);
-                                if (projectile != null)
-                                {
-                                    ModSourceResolver.RecordExplicitProjectileSource(projectile, "UCM", "UCM");
-                                    captured++;
-                                }
-                            }
-                        }
-                    }
-                }
+                // Fields that were unreadable at snapshot time are skipped, because without a
+                // baseline every entry would look new; a null snapshot records nothing.
+                int captured = DbDiffUtility.Capture(s_before, "UCM", "UCM");
 
                 // Catches runtime instances that never enter the database and appear in the editor
                 // only after the call.

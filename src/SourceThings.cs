@@ -279,6 +279,8 @@ namespace ModSourceLabel
             {
                 var dict = UcmLucmHook.GetDictionary(db, field);
                 if (dict == null) continue;
+                // Keys are copied because the dictionary itself is mutated by the call being
+                // diffed.
                 var keys = new HashSet<object>();
                 foreach (object key in dict.Keys) keys.Add(key);
                 snap[field] = keys;
@@ -305,6 +307,9 @@ namespace ModSourceLabel
                 {
                     GameObject asset = entry.Value as GameObject;
                     if (asset == null || field.Value.Contains(entry.Key)) continue;
+                    // Inactive children are searched too, since prefab roots may hold the
+                    // component lower down. A projectile is looked for only when the asset has no
+                    // CharacterItem anywhere in it.
                     CharacterItem ci = asset.GetComponentInChildren<CharacterItem>(true);
                     ProjectileEntity pe = ci == null ? asset.GetComponentInChildren<ProjectileEntity>(true) : null;
                     if (ci != null) ModSourceResolver.RecordExplicitSource(ci, assemblyName, displayName);
