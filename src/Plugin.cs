@@ -120,6 +120,7 @@ namespace ModSourceLabel
                     if (!sample) continue;
                     ModSourceResolver.Resolve(c, out string src, out string detail);
                     var asms = new System.Text.StringBuilder();
+                    var listed = new System.Collections.Generic.HashSet<string>();
                     // Includes inactive children. Slots with a missing script come back null and
                     // are skipped.
                     UnityEngine.MonoBehaviour[] all = c.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true);
@@ -127,7 +128,7 @@ namespace ModSourceLabel
                     {
                         if (all[k] == null) continue;
                         string n = all[k].GetType().Assembly.GetName().Name;
-                        if (asms.ToString().IndexOf(n, System.StringComparison.Ordinal) >= 0) continue;
+                        if (!listed.Add(n)) continue;
                         if (asms.Length > 0) asms.Append(',');
                         asms.Append(n);
                     }
