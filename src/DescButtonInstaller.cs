@@ -1,13 +1,9 @@
 using System;
 using System.Reflection;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Landfall.TABS.UnitEditor;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace ModSourceLabel

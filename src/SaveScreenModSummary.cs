@@ -4,18 +4,11 @@ using UnityEngine;
 using System.Reflection;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using Landfall.TABS.GameMode;
 using Landfall.TABS;
-using System.IO.Compression;
 using UnityEngine.UI;
 using TMPro;
-
-
-using BepInEx;
 using HarmonyLib;
-using Debug = UnityEngine.Debug;
-
 
 namespace ModSourceLabel {
     /// <summary>

@@ -1,19 +1,9 @@
 using System;
-using Landfall.TABS.UnitEditor;
 using UnityEngine;
 using System.Reflection;
 using System.Collections.Generic;
-using System.Linq;
-using Landfall.TABS.GameMode;
 using Landfall.TABS;
-using System.IO.Compression;
-using UnityEngine.UI;
-
-
-using BepInEx;
 using HarmonyLib;
-using Debug = UnityEngine.Debug;
-
 
 namespace ModSourceLabel {
     /// <summary>

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.UnitEditor;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace ModSourceLabel
 {
