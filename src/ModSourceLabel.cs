@@ -18,7 +18,7 @@ namespace ModSourceLabel
         /// </summary>
         private static readonly Dictionary<int, string> s_sources = new Dictionary<int, string>();
         private static bool s_installed;
-        private static System.Reflection.FieldInfo s_teamColorsField;
+        private static FieldInfo s_teamColorsField;
 
         /// <summary>
         /// s_installed is set only after a successful patch, so a call that finds no UFoxLib or
@@ -246,7 +246,7 @@ namespace ModSourceLabel
         /// call.
         /// </summary>
         private static HashSet<int> s_visibleBefore;
-        private static System.Reflection.FieldInfo s_showInEditorField;
+        private static FieldInfo s_showInEditorField;
 
         internal static void Install()
         {
@@ -560,7 +560,7 @@ namespace ModSourceLabel
         /// <summary>
         /// Cached static field holding the editor's blueprint list; resolved once.
         /// </summary>
-        private static System.Reflection.FieldInfo s_editorBasesField;
+        private static FieldInfo s_editorBasesField;
         /// <summary>
         /// Once a lookup has been tried, a missing type or field is never searched for again, and
         /// every AddRange is rejected from then on.

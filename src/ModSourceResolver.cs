@@ -36,15 +36,15 @@ namespace ModSourceLabel {
         /// Resolve results keyed by transform instance ID. Cleared whenever the plugin map is
         /// rebuilt.
         /// </summary>
-        private static readonly Dictionary<int, ModSourceResolver.CachedSource> s_cache = new Dictionary<int, ModSourceResolver.CachedSource>();
-        private static readonly Dictionary<int, ModSourceResolver.ExplicitSource> s_explicitSources = new Dictionary<int, ModSourceResolver.ExplicitSource>();
+        private static readonly Dictionary<int, CachedSource> s_cache = new Dictionary<int, CachedSource>();
+        private static readonly Dictionary<int, ExplicitSource> s_explicitSources = new Dictionary<int, ExplicitSource>();
         /// <summary>
         /// Ordinal keys, so GUID lookups are exact and case-sensitive.
         /// </summary>
-        private static readonly Dictionary<string, ModSourceResolver.ExplicitSource> s_explicitByGuid = new Dictionary<string, ModSourceResolver.ExplicitSource>(StringComparer.Ordinal);
-        private static readonly Dictionary<int, ModSourceResolver.ExplicitSource> s_blueprintSources = new Dictionary<int, ModSourceResolver.ExplicitSource>();
-        private static readonly Dictionary<int, ModSourceResolver.ExplicitSource> s_projectileSources = new Dictionary<int, ModSourceResolver.ExplicitSource>();
-        private static readonly Dictionary<string, ModSourceResolver.ExplicitSource> s_projectileByGuid = new Dictionary<string, ModSourceResolver.ExplicitSource>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, ExplicitSource> s_explicitByGuid = new Dictionary<string, ExplicitSource>(StringComparer.Ordinal);
+        private static readonly Dictionary<int, ExplicitSource> s_blueprintSources = new Dictionary<int, ExplicitSource>();
+        private static readonly Dictionary<int, ExplicitSource> s_projectileSources = new Dictionary<int, ExplicitSource>();
+        private static readonly Dictionary<string, ExplicitSource> s_projectileByGuid = new Dictionary<string, ExplicitSource>(StringComparer.Ordinal);
         /// <summary>
         /// Keyed by folder path, ignoring case. Only successful manifest names are stored.
         /// </summary>
@@ -630,7 +630,7 @@ namespace ModSourceLabel {
 
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try {
-                foreach (System.Collections.Generic.KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
+                foreach (KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
                     PluginInfo info = kvp.Value;
                     if (info == null || info.Metadata == null) continue;
                     // Framework and helper plugins are left out of the map, so the map never
@@ -705,7 +705,7 @@ namespace ModSourceLabel {
             try {
                 // Framework plugins are not excluded here, so they can appear as sources or
                 // prerequisites.
-                foreach (System.Collections.Generic.KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
+                foreach (KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
                     PluginInfo info = kvp.Value;
                     if (info == null || info.Metadata == null) continue;
                     string name = GetPluginDisplayName(info);
@@ -760,7 +760,7 @@ namespace ModSourceLabel {
 
         private static PluginInfo FindPluginByAssembly(string assemblyName) {
             try {
-                foreach (System.Collections.Generic.KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
+                foreach (KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
                     PluginInfo info = kvp.Value;
                     if (info == null) continue;
                     string asm = GetPluginAssemblyName(info);
@@ -779,7 +779,7 @@ namespace ModSourceLabel {
             List<string> deps = GetManifestDependencyNames(info.Location);
             if (deps.Count == 0) return;
             try {
-                foreach (System.Collections.Generic.KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
+                foreach (KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos) {
                     PluginInfo candidate = kvp.Value;
                     if (candidate == null || candidate.Metadata == null) continue;
                     string candidateName = GetPluginDisplayName(candidate);

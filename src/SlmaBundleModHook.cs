@@ -26,7 +26,7 @@ namespace ModSourceLabel {
             if (target == null) { Plugin.LogWarn("[ModLabel] SLMABundleMod.LoadAssetBundle not found; bundle capture disabled"); return; }
             try {
                 new Harmony("obvotor.uniteditor.modlabel.slmabundle").Patch(target,
-                    prefix: new HarmonyMethod(typeof(SlmaBundleModHook).GetMethod("Prefix", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)));
+                    prefix: new HarmonyMethod(typeof(SlmaBundleModHook).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic)));
                 s_installed = true;
                 Plugin.LogInfo("[ModLabel] hooked SLMABundleMod.LoadAssetBundle");
             } catch (Exception e) { Plugin.LogWarn("[ModLabel] SLMABundleMod hook failed: " + e.Message); }
