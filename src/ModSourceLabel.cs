@@ -64,13 +64,13 @@ namespace ModSourceLabel
                 string asm = ModSourceResolver.FindCallerAssembly("Terren-UFoxLib");
                 int added = CountTeamColors(newdata);
                 var db = DM.ContentDatabase.Instance().LandfallContentDatabase;
-                var default_p = db.GetUnitEditorColorPalette();
-                int total = CountTeamColors(default_p);
-                // Logged before the null check on default_p; CountTeamColors returns 0 for a null
-                // palette, so total is 0 here in that case.
+                var defaultPalette = db.GetUnitEditorColorPalette();
+                int total = CountTeamColors(defaultPalette);
+                // Logged before the null check on defaultPalette; CountTeamColors returns 0 for a
+                // null palette, so total is 0 here in that case.
                 Plugin.LogInfo("[ModLabel] AddTeamColorPalette: asset='" + newdata.name + "' caller='" + (asm ?? "null") + "' added=" + added + " total=" + total);
 
-                if (default_p == null) return;
+                if (defaultPalette == null) return;
                 string source;
                 if (!string.IsNullOrEmpty(asm))
                     source = ModSourceResolver.DisplayNameForAssembly(asm);

@@ -213,8 +213,8 @@ namespace ModSourceLabel {
             // Up to four ancestors add their own components only. Their other children are not
             // scanned, so sibling items do not vote.
             Transform walk = root.parent;
-            int ws = 0;
-            while (walk != null && ws++ < 4) {
+            int hops = 0;
+            while (walk != null && hops++ < 4) {
                 ScanOwnComponents(walk, pluginHits, customHits);
                 walk = walk.parent;
             }
@@ -339,7 +339,7 @@ namespace ModSourceLabel {
             }
         }
 
-        // Record an explicit Mod_Label for a CharacterItem.
+        // Record an explicit source for a CharacterItem.
         // Highest priority: bypasses component scan, registration lookup, and object-name guesses.
         internal static void RecordExplicitSource(CharacterItem item, string assemblyName, string displayName = null) {
             if (item == null || string.IsNullOrEmpty(assemblyName)) return;
@@ -360,7 +360,7 @@ namespace ModSourceLabel {
             }
         }
 
-        // Record an explicit Mod_Label for a projectile.
+        // Record an explicit source for a projectile.
         internal static void RecordExplicitProjectileSource(ProjectileEntity projectile, string assemblyName, string displayName) {
             if (projectile == null || string.IsNullOrEmpty(assemblyName)) return;
             var entry = new ExplicitSource { Assembly = assemblyName, DisplayName = displayName };
@@ -455,10 +455,10 @@ namespace ModSourceLabel {
             Dictionary<string, int> customHits;
             ScanComponents(baseGo.transform, out pluginHits, out customHits);
             // As with projectiles, only mapped assemblies are reported from component hits.
-            string beast = PickBest(pluginHits, baseGo.name);
-            if (!string.IsNullOrEmpty(beast)) {
-                detail = "base-components:" + beast + " x" + pluginHits[beast];
-                return DisplayNameFor(beast);
+            string bestBase = PickBest(pluginHits, baseGo.name);
+            if (!string.IsNullOrEmpty(bestBase)) {
+                detail = "base-components:" + bestBase + " x" + pluginHits[bestBase];
+                return DisplayNameFor(bestBase);
             }
             string nameHit = FindAssemblyInNames(new[] { baseGo.name, blueprint.Entity != null ? blueprint.Entity.Name : null });
             if (!string.IsNullOrEmpty(nameHit)) {
@@ -1056,9 +1056,9 @@ namespace ModSourceLabel {
                     best = kvp.Key;
                     bestScore = score;
                 } else if (score == bestScore && best != null) {
-                    bool kMatch = !string.IsNullOrEmpty(rootName) && rootName.IndexOf(kvp.Key, StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool keyMatch = !string.IsNullOrEmpty(rootName) && rootName.IndexOf(kvp.Key, StringComparison.OrdinalIgnoreCase) >= 0;
                     bool bestMatch = !string.IsNullOrEmpty(rootName) && rootName.IndexOf(best, StringComparison.OrdinalIgnoreCase) >= 0;
-                    if (kMatch && !bestMatch) best = kvp.Key;
+                    if (keyMatch && !bestMatch) best = kvp.Key;
                 }
             }
             return best;
