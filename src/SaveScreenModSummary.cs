@@ -30,7 +30,7 @@ namespace ModSourceLabel {
         private TMP_FontAsset m_font;
         private bool m_open;
         private bool m_initialized;
-        private string m_lastNames;
+        private string m_lastBody;
         private bool m_loggedEmpty;
         private bool m_loggedShown;
 
@@ -92,10 +92,8 @@ namespace ModSourceLabel {
                 // "Requires: C" on the next.
                 string body = string.Join(" · ", names.ToArray());
                 if (prereqs.Count > 0) body += "\n" + (IsChineseLanguage() ? "前置：" : "Requires: ") + string.Join(" · ", prereqs.ToArray());
-                // m_lastNames holds the whole body text, including the prerequisite line, not just
-                // the names.
-                if (body != m_lastNames) {
-                    m_lastNames = body;
+                if (body != m_lastBody) {
+                    m_lastBody = body;
                     if (m_bodyLabel != null) m_bodyLabel.text = body;
                 }
                 if (m_headerLabel != null) {
@@ -112,7 +110,7 @@ namespace ModSourceLabel {
         /// The body text as the last refresh built it, while the panel is shown; null otherwise.
         /// </summary>
         internal string ShownText {
-            get { return m_root != null && m_root.gameObject.activeSelf ? m_lastNames : null; }
+            get { return m_root != null && m_root.gameObject.activeSelf ? m_lastBody : null; }
         }
 
         /// <summary>
