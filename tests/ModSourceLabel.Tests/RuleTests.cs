@@ -1,4 +1,4 @@
-// The rules the jobs rest on: resolution order, display names, the label format, prerequisites,
+// The rules the features rest on: resolution order, display names, the label format, prerequisites,
 // the caller lookup, the save screen summary and the equipped page label.
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// One short test a job, through the plug-in as the loader starts it and the game calls it.
+// One short test per feature, through the plug-in as the loader starts it and the game calls it.
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -17,11 +17,11 @@ using Xunit;
 
 namespace ModSourceLabel.Tests
 {
-    public class JobTests
+    public class FeatureTests
     {
         private const string Me = GameHost.TestAssembly;
 
-        public JobTests() { GameHost.Start(); }
+        public FeatureTests() { GameHost.Start(); }
 
         [Fact]
         public void Start_BindsTheSettingsInstallsEveryHookAndAttachesTheDetailsButton()
